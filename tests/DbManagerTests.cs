@@ -15,16 +15,19 @@ namespace Ralnevio.TricepsSetupManager
         public void WriteStoragesXmlWritesLocalOrDemoServerOverSmallFile()
         {
             string path = Path.Combine(DbManager.MachineSettingsPath, "storages.xml");
-            File.WriteAllText(path, new string('x', 200));
-            DbManager.WriteStoragesXml(null, "HOST\\TRICEPS", false, "01");
-            string local = File.ReadAllText(path);
+            // Each write starts over a file of 200 bytes, which is replaced without a prompt.
+            Func<bool, string> write = useRalnevioServer =>
+            {
+                File.WriteAllText(path, new string('x', 200));
+                DbManager.WriteStoragesXml(null, "HOST\\TRICEPS", useRalnevioServer, "01");
+                return File.ReadAllText(path);
+            };
+            string local = write(false);
             Assert.Contains("<HostName type=\"string\" value=\"HOST\\TRICEPS\" />", local);
             Assert.Contains("<DatabaseName type=\"string\" value=\"Triceps\" />", local);
             Assert.Contains("<Port type=\"int\" value=\"1433\" />", local);
 
-            File.WriteAllText(path, new string('x', 200));
-            DbManager.WriteStoragesXml(null, "HOST\\TRICEPS", true, "01");
-            string demo = File.ReadAllText(path);
+            string demo = write(true);
             Assert.Contains("<HostName type=\"string\" value=\"triceps.demo.example\" />", demo);
             Assert.Contains("<DatabaseName type=\"string\" value=\"Triceps01\" />", demo);
             Assert.Contains("<Port type=\"int\" value=\"1435\" />", demo);
