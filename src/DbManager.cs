@@ -130,7 +130,8 @@ namespace Ralnevio.TricepsSetupManager
 
         /// <summary>
         /// Run in order on master: back up any existing Triceps, recreate fn_restore, restore over
-        /// it with REPLACE, then create the login the Triceps scripts map to.
+        /// it with REPLACE, then create the login the Triceps scripts map to, unless an earlier
+        /// setup created it.
         /// </summary>
         static string[] afterSetupSqlMaster = new string[] { 
  @"if exists(select * from sysdatabases where name = 'Triceps') 
@@ -168,7 +169,7 @@ namespace Ralnevio.TricepsSetupManager
             end",
 
 @"exec dbo.fn_restore", 
-@"CREATE LOGIN [Triceps] WITH PASSWORD=N'Triceps', CHECK_EXPIRATION=OFF, CHECK_POLICY=OFF",
+@"if not exists(select * from sys.server_principals where name = 'Triceps') CREATE LOGIN [Triceps] WITH PASSWORD=N'Triceps', CHECK_EXPIRATION=OFF, CHECK_POLICY=OFF",
 @"EXEC sys.sp_addsrvrolemember @loginame = N'Triceps', @rolename = N'sysadmin'"
         };
 
@@ -229,6 +230,9 @@ namespace Ralnevio.TricepsSetupManager
 
                 process2.Start();
                 process2.WaitForExit();
+                // A service that did not start again (its port taken, say) is no success.
+                if (process2.ExitCode != 0)
+                    throw new Exception(String.Format("NET START {0}: exit code {1}", serviceName, process2.ExitCode));
 
                 result = "OK";
             }

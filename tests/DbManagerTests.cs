@@ -55,7 +55,7 @@ namespace Ralnevio.TricepsSetupManager
 
             // The stand-in prints each statement it gets as one line.
             string[] received = File.ReadAllLines(log).Skip(start).ToArray();
-            string[] expected = { "if exists", "if object_id", "create procedure", "exec dbo.fn_restore", "CREATE LOGIN", "EXEC sys.sp_addsrvrolemember",
+            string[] expected = { "if exists", "if object_id", "create procedure", "exec dbo.fn_restore", "if not exists(select * from sys.server_principals where name = 'Triceps') CREATE LOGIN", "EXEC sys.sp_addsrvrolemember",
                 "use [Triceps]", "USE [Triceps]", "update site", "DROP USER", "CREATE USER", "EXEC sp_addrolemember", "EXEC master..sp_addsrvrolemember" };
             Assert.Equal(expected.Length, received.Length);
             for (int i = 0; i < expected.Length; i++)
