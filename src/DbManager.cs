@@ -215,24 +215,24 @@ namespace Ralnevio.TricepsSetupManager
                 // Quotes are stripped from the name before it is wrapped in quotes for NET. A null
                 // name gives "MSSQL$".
                 string serviceName = "\"MSSQL$" + (instanceName ?? "").Replace("\"", "") + "\"";
-                System.Diagnostics.Process process = new System.Diagnostics.Process();
-                process.StartInfo.FileName = "NET";
-                process.StartInfo.Arguments = "STOP " + serviceName;
+                System.Diagnostics.Process stopProcess = new System.Diagnostics.Process();
+                stopProcess.StartInfo.FileName = "NET";
+                stopProcess.StartInfo.Arguments = "STOP " + serviceName;
 
-                process.Start();
+                stopProcess.Start();
                 // The new port takes effect only after a restart, so the stop must finish before
                 // the start.
-                process.WaitForExit();
+                stopProcess.WaitForExit();
 
-                System.Diagnostics.Process process2 = new System.Diagnostics.Process();
-                process2.StartInfo.FileName = "NET";
-                process2.StartInfo.Arguments = "START " + serviceName;
+                System.Diagnostics.Process startProcess = new System.Diagnostics.Process();
+                startProcess.StartInfo.FileName = "NET";
+                startProcess.StartInfo.Arguments = "START " + serviceName;
 
-                process2.Start();
-                process2.WaitForExit();
+                startProcess.Start();
+                startProcess.WaitForExit();
                 // A service that did not start again (its port taken, say) is no success.
-                if (process2.ExitCode != 0)
-                    throw new Exception(String.Format("NET START {0}: exit code {1}", serviceName, process2.ExitCode));
+                if (startProcess.ExitCode != 0)
+                    throw new Exception(String.Format("NET START {0}: exit code {1}", serviceName, startProcess.ExitCode));
 
                 result = "OK";
             }
